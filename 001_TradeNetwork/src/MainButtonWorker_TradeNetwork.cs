@@ -10,7 +10,7 @@ namespace TradeNetwork
     /// <summary>
     /// 메인 버튼(MainButton) 표시 여부를 연구 완료 여부에 따라 제어합니다.
     /// </summary>
-    public class MainButtonWorker_TradeNetwork : MainButtonWorker_ToggleTab
+    public partial class MainButtonWorker_TradeNetwork : MainButtonWorker_ToggleTab
     {
         public override bool Visible
         {

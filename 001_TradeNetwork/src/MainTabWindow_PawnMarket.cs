@@ -21,6 +21,9 @@ using System.Collections.Generic;
 
 namespace TradeNetwork
 {
+    public enum MarketTab { Recruits, Gear, Profile, MyListings, Requests, Inbox }
+    public enum ProfileTab { Items, Pawns, Rewards }
+
     /// <summary>
     /// Every piece of UI state lives in instance fields and survives tab switches for as long as
     /// this window object exists; only the Steam id is static and shared with other code through
@@ -187,22 +190,22 @@ namespace TradeNetwork
             var requiredMods = new List<string>(); var modsArray = data?["requiredMods"] as JArray; if (modsArray != null)
                 requiredMods = modsArray.Select(t => t.ToString().ToLowerInvariant()).ToList();
             // Serial is "#" plus at most the first six characters upper-cased, e.g. trade id
-            // "ab12cd34" gives "#AB12CD"; a shorter id is used whole. Distance is fixed at 0.
+            // "ab12cd34" gives "#AB12CD"; a shorter id is used whole. Days ago is fixed at 0.
             var pawn = new PawnListingData(
-                id: tradeId,
-                serial: $"#{tradeId.Substring(0, Mathf.Min(tradeId.Length, 6)).ToUpper()}",
+                tradeId: tradeId,
+                id: $"#{tradeId.Substring(0, Mathf.Min(tradeId.Length, 6)).ToUpper()}",
                 name: name,
                 role: role,
                 status: status,
                 age: age,
                 gender: gender,
                 health: health,
-                injuryArea: injuryArea,
+                healthDetail: injuryArea,
                 skills: skillDict,
                 traits: traitList,
                 price: price,
                 seller: sellerId,
-                distance: 0,
+                daysAgo: 0,
                 requiredMods: requiredMods,
                 portraitBase64: portraitBase64
             );
@@ -453,8 +456,8 @@ namespace TradeNetwork
                     // inbox are refreshed because bought goods land in the inbox.
                     log.Clear();
                     CartProcessor.ProcessBuyCart(SteamId, Find.CurrentMap,
-                        onItem: (item, ok, msg) => log.Add((msg, ok)),
-                        onComplete: (s, f) =>
+                        onProgress: (item, ok, msg) => log.Add((msg, ok)),
+                        onAllDone: (s, f) =>
                         {
                             Messages.Message($"TradeHub_Cart_BuyDone".Translate(s, f),
                                 s > 0 ? MessageTypeDefOf.PositiveEvent : MessageTypeDefOf.RejectInput, true);
@@ -492,8 +495,8 @@ namespace TradeNetwork
                 {
                     log.Clear();
                     CartProcessor.ProcessReceiveCart(SteamId, Find.CurrentMap,
-                        onItem: (item, ok, msg) => log.Add((msg, ok)),
-                        onComplete: (s, f) =>
+                        onProgress: (item, ok, msg) => log.Add((msg, ok)),
+                        onAllDone: (s, f) =>
                         {
                             Messages.Message($"TradeHub_Receive_Done".Translate(s, f),
                                 s > 0 ? MessageTypeDefOf.PositiveEvent : MessageTypeDefOf.RejectInput, true);
@@ -522,8 +525,8 @@ namespace TradeNetwork
                     if (CartManager.CancelCart.Count == 0) return;
                     log.Clear();
                     CartProcessor.ProcessCancelCart(SteamId,
-                        onItem: (item, ok, msg) => { log.Add((msg, ok)); TradeManager.Instance.ProcessingItemIds.Remove(item.TradeId); },
-                        onComplete: (s, f) =>
+                        onProgress: (item, ok, msg) => { log.Add((msg, ok)); TradeManager.Instance.ProcessingItemIds.Remove(item.TradeId); },
+                        onAllDone: (s, f) =>
                         {
                             // The cancel cart is emptied only on completion, after every per-item
                             // report.
@@ -1714,7 +1717,7 @@ namespace TradeNetwork
         /// failure records its message and continues. At the end, itemRegOk is set and the done
         /// message replaces any failure message.
         /// </summary>
-        void ProcessNextItem(List<ItemEntry> queue, int idx) { if (idx >= queue.Count) { MainThreadDispatcher.Enqueue(() => { itemRegProcessing = false; itemRegStatus = (string)"TradeHub_Register_Done".Translate(queue.Count); itemRegOk = true; TradeManager.Instance.RefreshList(); needDataSync = true; RebuildItemList(); }); return; } var entry = queue[idx]; int count = entry.RegisterCount; int baseVal = Mathf.RoundToInt((entry.AnyThing?.MarketValue ?? 0f) * count); int finalPrice = Mathf.RoundToInt(baseVal * (entry.PricePct / 100f)); JObject data = ThingSerializer.Serialize(entry.AnyThing); data["stackCount"] = count; GasApiClient.Register(SteamId, entry.Def.defName, data, finalPrice, _ => MainThreadDispatcher.Enqueue(() => { for (int rem = count, i = entry.Things.Count - 1; i >= 0 && rem > 0; i--) { int take = Mathf.Min(rem, entry.Things[i].stackCount); Thing part = entry.Things[i].SplitOff(take); LaunchAsDropPod(part, Find.CurrentMap); rem -= take; } ProcessNextItem(queue, idx + 1); }), err => MainThreadDispatcher.Enqueue(() => { itemRegStatus = (string)"TradeHub_Register_Fail".Translate(err); itemRegOk = false; ProcessNextItem(queue, idx + 1); })); }
+        void ProcessNextItem(List<ItemEntry> queue, int idx) { if (idx >= queue.Count) { MainThreadDispatcher.Enqueue(() => { itemRegProcessing = false; itemRegStatus = (string)"TradeHub_Register_Done".Translate(queue.Count); itemRegOk = true; TradeManager.Instance.RefreshList(); needDataSync = true; RebuildItemList(); }); return; } var entry = queue[idx]; int count = entry.RegisterCount; int baseVal = Mathf.RoundToInt((entry.AnyThing?.MarketValue ?? 0f) * count); int finalPrice = Mathf.RoundToInt(baseVal * (entry.PricePct / 100f)); JObject data = ThingSerializer.Serialize(entry.AnyThing); data["stackCount"] = count; GasApiClient.Register(SteamId, entry.Def.defName, data, finalPrice, _ => MainThreadDispatcher.Enqueue(() => { for (int rem = count, i = entry.Things.Count - 1; i >= 0 && rem > 0; i--) { int take = Mathf.Min(rem, entry.Things[i].stackCount); Thing part = entry.Things[i].SplitOff(take); LaunchAsDropPod(part, Find.CurrentMap); rem -= take; } ProcessNextItem(queue, idx + 1); }), err => MainThreadDispatcher.Enqueue(() => { itemRegStatus = (string)"TradeHub_Register_Fail".Translate(err); itemRegOk = false; ProcessNextItem(queue, idx + 1); }), ""); }
         /// <summary>
         /// Pawns that exactly match an existing pawn listing are reported in a caution message and
         /// left out; if none remain, a rejection message is shown and nothing starts.

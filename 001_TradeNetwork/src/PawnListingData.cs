@@ -2,7 +2,7 @@
  * Holds one colonist listing received as JSON and prepares it for display. The constructor copies
  * the fields and swaps null skill, trait and mod lists for empty ones. It fills every name in
  * VanillaSkills that is absent from skills with level 0, and decodes an optional base64 portrait
- * into a texture. IsInstallable then checks requiredMods against the running mods.
+ * (raw 64x64 RGBA32 pixels, as PortraitCache reads it) into a texture. IsInstallable then checks requiredMods against the running mods.
  */
 using System;
 using System.Collections.Generic;
@@ -92,13 +92,13 @@ namespace TradeNetwork
             // 초상화 디코딩
             if (!string.IsNullOrEmpty(portraitBase64))
             {
-                // Invalid base64 throws FormatException out of the constructor; bytes that
-                // LoadImage cannot decode leave portraitTex null.
+                // Invalid base64 throws FormatException out of the constructor, and fewer bytes
+                // than 64x64 RGBA32 pixels throw out of LoadRawTextureData.
                 byte[] bytes = Convert.FromBase64String(portraitBase64);
-                // LoadImage replaces the 2x2 size with the decoded image's own size.
-                var tex = new Texture2D(2, 2);
-                if (ImageConversion.LoadImage(tex, bytes))
-                    portraitTex = tex;
+                var tex = new Texture2D(64, 64, TextureFormat.RGBA32, false);
+                tex.LoadRawTextureData(bytes);
+                tex.Apply();
+                portraitTex = tex;
             }
         }
     }

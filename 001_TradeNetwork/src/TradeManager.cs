@@ -137,7 +137,7 @@ namespace TradeNetwork
         /// <summary>
         /// 전역 수령 대기함을 갱신해 옵니다.
         /// </summary>
-        public void RefreshInbox(string steamId)
+        public void RefreshInbox(string steamId, Action onRefreshed = null)
         {
             if (IsRefreshingInbox) return;
             IsRefreshingInbox = true;
@@ -191,6 +191,7 @@ namespace TradeNetwork
 
                         InboxItems = CachedInboxItems.Values.ToList();
                         IsRefreshingInbox = false;
+                        onRefreshed?.Invoke();
 
                         // 게임 진행 중이면 레터로 통보
                         if (newlyArrivedRewards.Count > 0)
@@ -220,6 +221,11 @@ namespace TradeNetwork
                 }
             );
         }
+
+        /// <summary>
+        /// Refreshes the inbox and calls back once the refreshed entries are in InboxItems.
+        /// </summary>
+        public void RefreshInboxWithCallback(string steamId, Action callback) => RefreshInbox(steamId, callback);
 
         /// <summary>
         /// 물품을 거래소에 판매 등록하고, 등록 성공 시 게임 내 물품을 제거합니다.

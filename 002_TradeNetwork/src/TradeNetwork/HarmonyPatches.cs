@@ -84,7 +84,7 @@ namespace TradeNetwork
     public static class Patch_CompLaunchable_TryLaunch
     {
         // TradeNetworkPod에서 발사된 폰을 활성 거래로 등록하기 위한 임시 저장
-        private static List<(string defName, string name, JObject data, int marketValue)> _toRegister;
+        private static List<(string defName, string name, JObject data, int marketValue, string portrait)> _toRegister;
 
         [HarmonyPrefix]
         public static void Prefix(CompLaunchable __instance, ref TransportersArrivalAction arrivalAction)
@@ -103,7 +103,7 @@ namespace TradeNetwork
             // 여기서 미리 체크한다. 중복이면 _toRegister에 추가하지 않아 Postfix에서도 실행되지 않는다.
             var cachedServerItems = TradeManager.Instance.ListedItems;
             // Only pawns that serialize and are not duplicates are added here.
-            _toRegister = new List<(string, string, JObject, int)>();
+            _toRegister = new List<(string, string, JObject, int, string)>();
 
             foreach (Pawn pawn in pawns)
             {
@@ -124,7 +124,7 @@ namespace TradeNetwork
                 }
                 else
                 {
-                    _toRegister.Add((pawn.def.defName, name, data, (int)pawn.MarketValue));
+                    _toRegister.Add((pawn.def.defName, name, data, (int)pawn.MarketValue, ThingSerializer.GetPawnPortraitBase64(pawn)));
                 }
 
                 // Each pawn is taken out of the container and destroyed, whether or not it was
@@ -147,14 +147,15 @@ namespace TradeNetwork
 
             string sellerSteamId = TradeWindow.SteamIdHelper.Get();
 
-            foreach (var (defName, name, data, marketValue) in _toRegister)
+            foreach (var (defName, name, data, marketValue, portrait) in _toRegister)
             {
                 // Callbacks go through the dispatcher so the messages are posted from Update
                 // rather than from the thread that invokes them.
                 GasApiClient.Register(
                     sellerSteamId, defName, data, marketValue,
                     onSuccess: _       => MainThreadDispatcher.Enqueue(() => Messages.Message($"[거래망] {name} 서버 등록 완료.", MessageTypeDefOf.PositiveEvent, historical: true)),
-                    onError:   err      => MainThreadDispatcher.Enqueue(() => Messages.Message($"[거래망] {name} 등록 실패: {err}", MessageTypeDefOf.RejectInput, historical: true)));
+                    onError:   err      => MainThreadDispatcher.Enqueue(() => Messages.Message($"[거래망] {name} 등록 실패: {err}", MessageTypeDefOf.RejectInput, historical: true)),
+                    portraitBase64: portrait);
             }
 
             // The refresh is queued once, right after the Register calls are issued.

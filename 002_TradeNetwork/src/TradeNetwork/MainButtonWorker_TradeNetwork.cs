@@ -1,6 +1,6 @@
 /*
  * Toggles the trade window: pressing the main button opens a TradeWindow when none is open and
- * closes the open one otherwise.
+ * closes the open one otherwise. A button def with a tab window toggles that tab instead.
  */
 using RimWorld;
 using UnityEngine;
@@ -8,10 +8,11 @@ using Verse;
 
 namespace TradeNetwork
 {
-    public class MainButtonWorker_TradeNetwork : MainButtonWorker
+    public partial class MainButtonWorker_TradeNetwork
     {
         public override void Activate()
         {
+            if (def.tabWindowClass != null) { base.Activate(); return; }
             if (!Find.WindowStack.IsOpen(typeof(TradeWindow)))
                 Find.WindowStack.Add(new TradeWindow());
             else

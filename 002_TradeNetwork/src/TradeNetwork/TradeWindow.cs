@@ -58,7 +58,7 @@ namespace TradeNetwork
         private static string _steamId;
         public static string SteamId => _steamId ?? (_steamId = SteamIdHelper.Get());
         /// <summary>
-        /// Per-item result messages from the processors' onItemDone callbacks. The list is cleared
+        /// Per-item result messages from the processors' onProgress callbacks. The list is cleared
         /// when a new batch starts. The footer shows only the last entry, green when ok and red
         /// otherwise.
         /// </summary>
@@ -343,7 +343,7 @@ namespace TradeNetwork
                 // footer shows the newest one.
                 _log.Clear();
                 CartProcessor.ProcessBuyCart(SteamId, Find.CurrentMap,
-                    onItemDone: (item, ok, msg) => _log.Add((msg, ok)),
+                    onProgress: (item, ok, msg) => _log.Add((msg, ok)),
                     onAllDone: (s, f) =>
                     {
                         // The completion work runs through MainThreadDispatcher.Enqueue rather
@@ -616,7 +616,7 @@ namespace TradeNetwork
             if (cancelCopy.Count > 0)
             {
                 CartProcessor.ProcessCancelCart(SteamId,
-                    onItemDone: (item, ok, msg) => _log.Add((msg, ok)),
+                    onProgress: (item, ok, msg) => _log.Add((msg, ok)),
                     onAllDone: (s, f) =>
                     {
                         MainThreadDispatcher.Enqueue(() =>
@@ -661,7 +661,7 @@ namespace TradeNetwork
         private void DoReceive()
         {
             CartProcessor.ProcessReceiveCart(SteamId, Find.CurrentMap,
-                onItemDone: (item, ok, msg) => _log.Add((msg, ok)),
+                onProgress: (item, ok, msg) => _log.Add((msg, ok)),
                 onAllDone: (s, f) =>
                 {
                     MainThreadDispatcher.Enqueue(() =>
