@@ -21,10 +21,12 @@ namespace TradeNetwork
     /// </summary>
     public static class GasApiClient
     {
-        private const string GAS_URL = "https://script.google.com/macros/s/YOUR_DEPLOYMENT_ID/exec";
+        // The backend address and key come from the environment variables TRADENETWORK_BACKEND_URL
+        // and TRADENETWORK_BACKEND_KEY when they are set, and fall back to these placeholders.
+        private static readonly string GAS_URL = Environment.GetEnvironmentVariable("TRADENETWORK_BACKEND_URL") ?? "https://script.google.com/macros/s/YOUR_DEPLOYMENT_ID/exec";
         
         // SECRET_KEY는 GAS에 설정된 값과 동일해야 합니다.
-        private const string SECRET_KEY = "YOUR_SECRET_KEY";
+        private static readonly string SECRET_KEY = Environment.GetEnvironmentVariable("TRADENETWORK_BACKEND_KEY") ?? "YOUR_SECRET_KEY";
 
         /// <summary>
         /// 활성화된 판매 목록을 가져옵니다.

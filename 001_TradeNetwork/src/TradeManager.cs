@@ -97,6 +97,7 @@ namespace TradeNetwork
                             if (string.IsNullOrEmpty(tradeId)) continue;
 
                             incomingIds.Add(tradeId);
+                            PortraitCache.Register(tradeId, j["portrait"]?.ToString());
                             CachedMarketItems[tradeId] = new TradeItem
                             {
                                 TradeId = tradeId,
