@@ -284,10 +284,19 @@ namespace RimWorld
             me.relations.DirectRelations.Where(r => r.otherPawn == other).OrderByDescending(r => r.def.importance).FirstOrDefault()?.def;
     }
 
+    public class ThoughtStage
+    {
+        public string label;
+        public string description;
+        public float baseMoodEffect;
+    }
+
     public class ThoughtDef : Def
     {
-        public int durationDays;
-        public float baseMoodEffect;
+        public Type thoughtClass;
+        public float durationDays;
+        public int stackLimit = 1;
+        public List<ThoughtStage> stages = new List<ThoughtStage>();
     }
 
     public class Thought_Memory
