@@ -13,10 +13,10 @@ namespace TradeNetwork.Example
 buttons             list the main buttons and whether each is visible
 open <defName>      press a visible main button
 draw                draw one frame and print what it drew
-click <label>       click a button by its label, then draw
+click <label> [#n]  click a button by its label (the nth one with that label), then draw
 check <n>           tick checkbox #n, then draw
 type <n> <text>     type text into text field #n, then draw
-wait [ms]           run frames for ms (default 1500) so the backend's replies arrive
+wait [ms]           run frames for ms (default 3000) so the backend's replies arrive
 ticks <n>           run n game ticks
 load <name>         put a pawn into the trade pod
 gizmos              list the trade pod's gizmos
@@ -53,7 +53,12 @@ things | silver | messages | letters | quit";
                     if (button.Worker.Visible) button.Worker.Activate(); else Console.WriteLine("that button is hidden");
                     break;
                 case "draw": Console.WriteLine(Host.Frame()); break;
-                case "click": StandInUI.PendingClick = arg; Draw(); break;
+                case "click":
+                    var nth = System.Text.RegularExpressions.Regex.Match(arg, @"^(.*) #(\d+)$");
+                    StandInUI.PendingClick = nth.Success ? nth.Groups[1].Value : arg;
+                    StandInUI.PendingClickSkip = nth.Success ? int.Parse(nth.Groups[2].Value) - 1 : 0;
+                    Draw();
+                    break;
                 case "check": StandInUI.PendingCheckbox = int.Parse(arg); Draw(); break;
                 case "type":
                     string[] typed = arg.Split(new[] { ' ' }, 2);
@@ -61,7 +66,7 @@ things | silver | messages | letters | quit";
                     StandInUI.PendingText = typed.Length > 1 ? typed[1] : "";
                     Draw();
                     break;
-                case "wait": Host.Wait(arg == "" ? 1500 : int.Parse(arg)); break;
+                case "wait": Host.Wait(arg == "" ? 3000 : int.Parse(arg)); break;
                 case "ticks": Host.Ticks(int.Parse(arg)); break;
                 case "load":
                     Pawn pawn = map.mapPawns.AllPawnsSpawned.First(p => p.Name?.ToStringShort == arg || p.LabelNoCount == arg);

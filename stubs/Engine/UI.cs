@@ -29,6 +29,8 @@ namespace Verse
     {
         public static readonly List<string> Lines = new List<string>();
         public static string PendingClick;
+        /// <summary>How many enabled buttons with the queued label to pass over before one takes the click.</summary>
+        public static int PendingClickSkip;
         public static int PendingCheckbox = -1;
         public static int PendingTextField = -1;
         public static string PendingText;
@@ -49,7 +51,7 @@ namespace Verse
         }
 
         /// <summary>Drops input that no control took, so it does not fire in a later frame.</summary>
-        public static void EndFrame() { PendingClick = null; PendingCheckbox = -1; PendingTextField = -1; PendingText = null; }
+        public static void EndFrame() { PendingClick = null; PendingClickSkip = 0; PendingCheckbox = -1; PendingTextField = -1; PendingText = null; }
 
         internal static void Record(string line) => Lines.Add(line);
 
@@ -68,6 +70,7 @@ namespace Verse
         internal static bool TakeClick(string text)
         {
             if (!GUI.enabled || PendingClick == null || Plain(text) != PendingClick) return false;
+            if (PendingClickSkip-- > 0) return false;
             PendingClick = null; InputTaken = true;
             return true;
         }
