@@ -44,6 +44,7 @@ namespace TradeNetwork.Tests
             var tm = TradeManager.Instance;
             tm.CachedMarketItems.Clear(); tm.CachedInboxItems.Clear(); tm.ProcessingItemIds.Clear();
             tm.ListedItems.Clear(); tm.InboxItems.Clear(); tm.PendingSilverSpend = 0;
+            PortraitCache.Clear();
             NewGame();
         }
 
