@@ -21,7 +21,7 @@ namespace TradeNetwork.Tests
             NewGame();
 
             var back = (Pawn)ThingSerializer.Deserialize(pawnData);
-            Assert.Equal("Ann \"Annie\" Smith", back.Name.ToStringFull);
+            Assert.Equal("Ann 'Annie' Smith", back.Name.ToStringFull);
             Assert.Equal(Gender.Female, back.gender);
             Assert.Equal(30, back.ageTracker.AgeBiologicalYears);
             Assert.Equal(12, back.skills.GetSkill(DefDatabase<SkillDef>.GetNamed("Medicine")).Level);
