@@ -1,0 +1,47 @@
+using System.Linq;
+using RimWorld;
+using TradeNetwork.Example;
+using Verse;
+using Xunit;
+
+namespace TradeNetwork.Tests
+{
+    public class TradePodTests : GameTest
+    {
+        [Fact]
+        public void APodLandsAtAnEmptyLauncherAndItsGizmoListsLoadedPawnsSkippingDuplicatesThenLeaves()
+        {
+            OtherLists(PawnNamed("Bobby"), 100);
+            Research();
+            DefDatabase<MainButtonDef>.GetNamed("TN_TradeWindow").Worker.Activate();
+            Assert.True(Until(() => TradeManager.Instance.ListedItems.Count == 1));
+            Click("상품 등록 →");
+            Host.Ticks(300);
+            var pod = Host.TradePod();
+            Assert.Equal(FuelingPortUtility.GetFuelingPortCell(map.listerBuildings.allBuildingsColonist.OfType<Building_PodLauncher>().Single()), pod.Position);
+            Assert.False(Find.WindowStack.IsOpen<TradeWindow>());
+            DefDatabase<MainButtonDef>.GetNamed("TN_TradeWindow").Worker.Activate();
+            Click("상품 등록 →");
+            Assert.Contains(Messages.Live, m => m.text == "비어있는 발사대가 없습니다.");
+
+            var gizmo = pod.GetGizmos().OfType<Command_Action>().Single();
+            Assert.Equal("서버 등록 발사", gizmo.defaultLabel);
+            Assert.Equal("적재된 폰이 없습니다.", gizmo.disabledReason);
+            Pawn ann = PawnNamed("Annie"), bob = PawnNamed("Bobby");
+            var held = pod.GetComp<CompTransporter>().GetDirectlyHeldThings();
+            held.TryAdd(ann);
+            held.TryAdd(bob);
+            gizmo = pod.GetGizmos().OfType<Command_Action>().Single();
+            Assert.False(gizmo.disabled);
+            gizmo.action();
+
+            Assert.True(ann.Destroyed && bob.Destroyed);
+            Assert.True(Until(() => Messages.Live.Any(m => m.text == "[거래망] Annie 서버 등록 완료.")));
+            Assert.Contains(Messages.Live, m => m.text.StartsWith("[거래망] Bobby: 동일한 폰"));
+            Assert.Equal(new[] { Other, Me }, List().Select(l => (string)l["sellerId"]));
+            Assert.Contains(map.listerThings.AllThings, t => t is Skyfaller_TradePodLeaving);
+            Host.Ticks(300);
+            Assert.DoesNotContain(map.listerThings.AllThings, t => t is Skyfaller || t.def.defName == "TradeNetworkPod");
+        }
+    }
+}
