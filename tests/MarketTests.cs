@@ -80,5 +80,34 @@ namespace TradeNetwork.Tests
             Assert.Equal("steel x30", refund.ContentSummary);
             Assert.Empty(CartManager.CancelCart);
         }
+
+        [Fact]
+        public void LabelsAndSummariesFollowTheKindOfEntry()
+        {
+            TradeItem Item(string def, string json) => new TradeItem { ItemDef = def, ItemData = json == null ? null : JObject.Parse(json) };
+            Assert.Equal("[Request] Need steel", Item("TradeRequest", "{title:'Need steel'}").Label);
+            Assert.Equal("[Reward] steel x75, wood x100...", Item("ItemReward", "{type:'Bundle',items:[{defName:'Steel',stackCount:75},{defName:'WoodLog',stackCount:1000}]}").Label);
+            Assert.Equal("steel x75, Gold x1", Item("FulfilledItems", "{type:'Bundle',items:[{defName:'Steel',stackCount:75},{defName:'Gold'},{defName:'Steel',stackCount:'many'}]}").ContentSummary);
+            Assert.Equal("[Prisoner] Pete", Item("Human", "{type:'Pawn',pawnStatus:'Prisoner',name:{type:'Triple',first:'P',nick:'Pete'}}").Label);
+            Assert.Equal("[Colonist] Rex", Item("Human", "{type:'Pawn',name:{type:'Single',name:'Rex'}}").Label);
+            Assert.Equal("Steel", Item("Steel", "{defName:'Steel'}").Label);
+            Assert.Equal("NoSuchDef", Item("NoSuchDef", null).Label);
+            Assert.Equal("Unknown contents", Item("Steel", null).ContentSummary);
+            Assert.Equal("Nothing", Item("Steel", "{}").ContentSummary);
+        }
+
+        [Fact]
+        public void CartsKeepOneEntryPerTradeIdAndEachCartApart()
+        {
+            CartManager.AddToBuyCart(new TradeItem { TradeId = "a", Price = 10 });
+            CartManager.AddToBuyCart(new TradeItem { TradeId = "a", Price = 99 });
+            CartManager.AddToBuyCart(new TradeItem { TradeId = "b", Price = 5 });
+            CartManager.AddToReceiveCart(new TradeItem { TradeId = "a" });
+            Assert.Equal(15, CartManager.BuyCartTotalPrice);
+            CartManager.RemoveFromBuyCart("a");
+            CartManager.RemoveFromCancelCart("a");
+            Assert.Equal("b", CartManager.BuyCart.Single().TradeId);
+            Assert.True(CartManager.IsInReceiveCart("a"));
+        }
     }
 }

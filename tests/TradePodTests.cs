@@ -1,4 +1,5 @@
 using System.Linq;
+using Newtonsoft.Json.Linq;
 using RimWorld;
 using TradeNetwork.Example;
 using Verse;
@@ -42,6 +43,20 @@ namespace TradeNetwork.Tests
             Assert.Contains(map.listerThings.AllThings, t => t is Skyfaller_TradePodLeaving);
             Host.Ticks(300);
             Assert.DoesNotContain(map.listerThings.AllThings, t => t is Skyfaller || t.def.defName == "TradeNetworkPod");
+        }
+
+        [Fact]
+        public void DuplicatesMatchOnDefNickAgeAndTraitsInAnyOrderAmongPawnListingsOnly()
+        {
+            JObject O(string json) => JObject.Parse(json);
+            var listed = new[]
+            {
+                new TradeItem(), new TradeItem { ItemData = O("{defName:'Human',ageBio:25}") },
+                new TradeItem { ItemData = O("{type:'Pawn',defName:'Human',name:{type:'Triple',first:'X',nick:'Ann'},ageBio:25,traits:[{def:'B',degree:0},{def:'A',degree:2}]}") }
+            };
+            Assert.True(PawnDuplicateChecker.IsDuplicate(O("{defName:'Human',name:{type:'Triple',first:'Z',nick:'Ann'},ageBio:25,traits:[{def:'A',degree:2},{def:'B',degree:0}]}"), listed));
+            Assert.False(PawnDuplicateChecker.IsDuplicate(O("{defName:'Human',name:{type:'Triple',nick:'Ann'},ageBio:25,traits:[{def:'A',degree:1},{def:'B',degree:0}]}"), listed));
+            Assert.False(PawnDuplicateChecker.IsDuplicate(O("{defName:'Human',ageBio:25}"), listed));
         }
     }
 }
