@@ -136,10 +136,11 @@ namespace TradeNetwork.Tests
             return result;
         }
 
-        /// <summary>Another player lists a thing made on this map (it stays on the map).</summary>
-        protected static string OtherLists(Thing thing, int price) =>
-            Await<string>((ok, fail) => GasApiClient.Register(Other, thing.def.defName, ThingSerializer.Serialize(thing), price, ok, fail,
+        /// <summary>A player lists a thing made on this map straight through GasApiClient (it stays on the map).</summary>
+        protected static string Lists(string player, Thing thing, int price) =>
+            Await<string>((ok, fail) => GasApiClient.Register(player, thing.def.defName, ThingSerializer.Serialize(thing), price, ok, fail,
                 thing is Pawn p ? ThingSerializer.GetPawnPortraitBase64(p) : ""));
+        protected static string OtherLists(Thing thing, int price) => Lists(Other, thing, price);
 
         protected static JArray InboxOf(string player) => Await<JArray>((ok, fail) => GasApiClient.GetInbox(player, ok, fail));
         protected static JArray List() => Await<JArray>((ok, fail) => GasApiClient.GetList(ok, fail));

@@ -50,7 +50,7 @@ namespace TradeNetwork.Tests
         [Fact]
         public void OpeningTheMarketLoadsTheInboxAndDropsWhatTheServerNoLongerHas()
         {
-            string mine = Await<string>((ok, fail) => GasApiClient.Register(Me, "Steel", ThingSerializer.Serialize(Host.MakeStack("Steel", 5)), 10, ok, fail, ""));
+            string mine = Lists(Me, Host.MakeStack("Steel", 5), 10);
             OpenMarket();
             Assert.Contains(TradeManager.Instance.ListedItems, i => i.TradeId == mine);
             Assert.Empty(TradeManager.Instance.InboxItems);

@@ -69,7 +69,7 @@ namespace TradeNetwork.Tests
         [Fact]
         public void WithdrawingOwnListingsSendsTheRefundToTheInbox()
         {
-            string mine = Await<string>((ok, fail) => GasApiClient.Register(Me, "Steel", ThingSerializer.Serialize(Host.MakeStack("Steel", 30)), 60, ok, fail, ""));
+            string mine = Lists(Me, Host.MakeStack("Steel", 30), 60);
             OpenMarket("My listings");
             Check(0);
             Click("Withdraw all");

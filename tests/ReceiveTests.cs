@@ -13,7 +13,7 @@ namespace TradeNetwork.Tests
         {
             string pawn = OtherLists(PawnNamed("Bobby"), 100);
             Await<JObject>((ok, fail) => GasApiClient.Buy(pawn, Me, ok, fail));
-            string mine = Await<string>((ok, fail) => GasApiClient.Register(Me, "Steel", ThingSerializer.Serialize(Host.MakeStack("Steel", 30)), 60, ok, fail, ""));
+            string mine = Lists(Me, Host.MakeStack("Steel", 30), 60);
             Await<JObject>((ok, fail) => GasApiClient.Cancel(mine, Me, ok, fail));
 
             OpenMarket("Inbox");

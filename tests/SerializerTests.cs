@@ -65,7 +65,7 @@ namespace TradeNetwork.Tests
         public void BuysFromTheMarketThenWithdrawsOwnListingAndReceivesEverything()
         {
             string theirs = OtherLists(Host.MakeStack("Steel", 40), 90);
-            Await<string>((ok, fail) => GasApiClient.Register(Me, "WoodLog", ThingSerializer.Serialize(Host.MakeStack("WoodLog", 30)), 30, ok, fail, ""));
+            Lists(Me, Host.MakeStack("WoodLog", 30), 30);
             Research();
             DefDatabase<MainButtonDef>.GetNamed("TN_TradeWindow").Worker.Activate();
             Assert.True(Until(() => Host.Frame().Contains("내 매물 (1건)")));
