@@ -55,6 +55,21 @@ namespace TradeNetwork.Tests
         }
 
         [Fact]
+        public void TheRewardDetailShowsLabelContentsAndNote()
+        {
+            string request = Await<string>((ok, fail) => GasApiClient.RegisterRequest(Me, "Steel wanted", "",
+                new JArray(new JObject { ["defName"] = "Steel", ["label"] = "steel", ["count"] = 10 }), "Item", 0, new JArray(), ok, fail));
+            Await<JObject>((ok, fail) => GasApiClient.FulfillRequest(request, Other,
+                new JArray(ThingSerializer.Serialize(Host.MakeStack("Steel", 10))), "Enjoy", ok, fail));
+            OpenMarket("Inbox");
+            Click("Rewards");
+            Click("Detail");
+            string detail = Host.Frame();
+            detail = detail.Substring(detail.IndexOf("== Window_RewardDetail =="));
+            Assert.Contains("steel x10\nlabel: Contents\nlabel:   steel x10\nlabel: \"Enjoy\"", detail.Replace("\r", ""));
+        }
+
+        [Fact]
         public void AFailedFulfilGivesTheItemsBack()
         {
             string request = OtherRequestsSteel();

@@ -1,9 +1,7 @@
 /*
- * Detail window of one reward entry in the inbox: its label, sender and every thing it holds, and
- * the note a fulfiller sent with it.
+ * Detail window of one reward entry in the inbox: its label and every thing it holds, and the note
+ * a fulfiller sent with it.
  */
-using System.Linq;
-using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Verse;
 
@@ -27,7 +25,6 @@ namespace TradeNetwork
             float curY = 0f;
             void Line(string text) { Widgets.Label(new Rect(0f, curY, inRect.width, 24f), text); curY += 26f; }
             Line(reward.Label);
-            Line($"{"TradeHub_Col_Seller".Translate()}: {reward.SellerId}");
             Line("TradeHub_Col_Contents".Translate());
             foreach (string part in reward.ContentSummary.Split(new[] { ", " }, System.StringSplitOptions.None)) Line($"  {part}");
             string note = reward.ItemData?["fulfillMessage"]?.ToString();
