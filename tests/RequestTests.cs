@@ -31,14 +31,14 @@ namespace TradeNetwork.Tests
             Assert.Equal(30, (int)request["itemData"]["rewardData"][0]["stackCount"]);
         }
 
-        string OtherRequestsSteel() => Await<string>((ok, fail) => GasApiClient.RegisterRequest(Other, "Steel wanted", "",
+        static string RequestsSteel(string player) => Await<string>((ok, fail) => GasApiClient.RegisterRequest(player, "Steel wanted", "",
             new JArray(new JObject { ["defName"] = "Steel", ["label"] = "steel", ["count"] = 100 }), "Item", 0,
             new JArray(ThingSerializer.Serialize(Host.MakeStack("MedicineHerbal", 5))), ok, fail));
 
         [Fact]
         public void FulfillingTakesTheItemsAndSendsTheRequesterItsItemsAndTheFulfillerTheReward()
         {
-            OtherRequestsSteel();
+            RequestsSteel(Other);
             OpenMarket("Requests");
             Click("Fulfil");
             Click("Fulfil");
@@ -57,8 +57,7 @@ namespace TradeNetwork.Tests
         [Fact]
         public void TheRewardDetailShowsLabelContentsAndNote()
         {
-            string request = Await<string>((ok, fail) => GasApiClient.RegisterRequest(Me, "Steel wanted", "",
-                new JArray(new JObject { ["defName"] = "Steel", ["label"] = "steel", ["count"] = 10 }), "Item", 0, new JArray(), ok, fail));
+            string request = RequestsSteel(Me);
             Await<JObject>((ok, fail) => GasApiClient.FulfillRequest(request, Other,
                 new JArray(ThingSerializer.Serialize(Host.MakeStack("Steel", 10))), "Enjoy", ok, fail));
             OpenMarket("Inbox");
@@ -72,7 +71,7 @@ namespace TradeNetwork.Tests
         [Fact]
         public void AFailedFulfilGivesTheItemsBack()
         {
-            string request = OtherRequestsSteel();
+            string request = RequestsSteel(Other);
             OpenMarket("Requests");
             Await<JObject>((ok, fail) => GasApiClient.Cancel(request, Other, ok, fail));
             Click("Fulfil");
