@@ -22,7 +22,7 @@ namespace TradeNetwork.Tests
         const string Key = "test-key";
         static readonly int Port = FreePort();
         static bool loaded;
-        readonly BackendServer backend;
+        protected readonly BackendServer backend;
         protected Map map;
         protected static string Me => SteamIdHelper.Get();
         protected const string Other = "OTHER_PLAYER";

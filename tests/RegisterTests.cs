@@ -46,14 +46,39 @@ namespace TradeNetwork.Tests
         public void ListingItemsTakesTheCountFromTheStacksAndListsOneEntry()
         {
             OpenMarket("Profile");
-            string frame = Click("Items");
-            int field = int.Parse(Regex.Match(frame, @"label: Steel x75\s+label: \S+\s+button: -\s+text #(\d+)").Groups[1].Value);
-            Type(field, "100");
-            Click("List items");
-            Assert.True(Until(() => Count("Steel") == 25));
+            ListSteel(100);
+            Assert.Equal(25, Count("Steel"));
+            Assert.True(Until(() => List().Count == 1));
             var listing = List().Single();
             Assert.Equal("Steel", (string)listing["itemDef"]);
             Assert.Equal(100, (int)listing["itemData"]["stackCount"]);
+            Assert.Equal(25, Count("Steel"));
+        }
+
+        [Fact]
+        public void ThingsStayOffTheMapWhileTheirListingIsPendingAndComeBackWhenItFails()
+        {
+            OpenMarket("Profile");
+            Thing wood = map.listerThings.AllThings.First(t => t.def.defName == "WoodLog");
+            bool? listed = null;
+            TradeManager.Instance.RegisterItem(wood, 10, Me, (ok, _) => listed = ok);
+            Assert.False(wood.Spawned);
+            Assert.True(Until(() => listed == true) && wood.Destroyed);
+
+            backend.Stop();
+            Thing parka = map.listerThings.AllThings.First(t => t.def.defName == "Apparel_Parka");
+            TradeManager.Instance.RegisterItem(parka, 10, Me, (ok, _) => listed = ok);
+            Assert.True(Until(() => listed == false) && parka.Spawned);
+            ListSteel(100);
+            Assert.True(Until(() => Count("Steel") == 125 && Host.Frame().Contains("label: Listing failed:")));
+        }
+
+        void ListSteel(int count)
+        {
+            string frame = Click("Items");
+            int field = int.Parse(Regex.Match(frame, @"label: Steel x75\s+label: \S+\s+button: -\s+text #(\d+)").Groups[1].Value);
+            Type(field, count.ToString());
+            Click("List items");
         }
     }
 }

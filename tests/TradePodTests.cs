@@ -36,13 +36,27 @@ namespace TradeNetwork.Tests
             Assert.False(gizmo.disabled);
             gizmo.action();
 
-            Assert.True(ann.Destroyed && bob.Destroyed);
-            Assert.True(Until(() => Messages.Live.Any(m => m.text == "[거래망] Annie 서버 등록 완료.")));
+            Assert.True(bob.Spawned);
+            Assert.True(Until(() => Messages.Live.Any(m => m.text == "[거래망] Annie 서버 등록 완료.")) && ann.Destroyed);
             Assert.Contains(Messages.Live, m => m.text.StartsWith("[거래망] Bobby: 동일한 폰"));
             Assert.Equal(new[] { Other, Me }, List().Select(l => (string)l["sellerId"]));
             Assert.Contains(map.listerThings.AllThings, t => t is Skyfaller_TradePodLeaving);
             Host.Ticks(300);
             Assert.DoesNotContain(map.listerThings.AllThings, t => t is Skyfaller || t.def.defName == "TradeNetworkPod");
+        }
+
+        [Fact]
+        public void APawnTheServerDoesNotListComesBackBesideTheLauncher()
+        {
+            Research();
+            DefDatabase<MainButtonDef>.GetNamed("TN_TradeWindow").Worker.Activate();
+            Click("상품 등록 →");
+            Host.Ticks(300);
+            Pawn ann = PawnNamed("Annie");
+            Host.TradePod().GetComp<CompTransporter>().GetDirectlyHeldThings().TryAdd(ann);
+            backend.Stop();
+            Host.TradePod().GetGizmos().OfType<Command_Action>().Single().action();
+            Assert.True(Until(() => Messages.Live.Any(m => m.text.StartsWith("[거래망] Annie 등록 실패")) && ann.Spawned));
         }
 
         [Fact]

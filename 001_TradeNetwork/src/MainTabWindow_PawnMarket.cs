@@ -1275,6 +1275,8 @@ namespace TradeNetwork
             GUI.enabled = true;
             Rect statusRect = new Rect(footer.x + 4f, footer.y + 2f, footer.width - 8f, footer.height * 0.45f - 1f);
             Rect surfaceRect = new Rect(footer.x + 4f, footer.y + 2f, footer.width - 8f, footer.height - 4f);
+            // A status line takes the top of the footer, so the button then keeps to the part below it.
+            if (!string.IsNullOrEmpty(itemRegStatus)) surfaceRect = new Rect(surfaceRect.x, statusRect.yMax + 1f, surfaceRect.width, surfaceRect.yMax - statusRect.yMax - 1f);
             if (!string.IsNullOrEmpty(itemRegStatus)) { GUI.color = itemRegOk ? RWMarketColors.TraitGood : RWMarketColors.TraitBad; Text.Font = GameFont.Tiny; Text.Anchor = TextAnchor.MiddleLeft; Widgets.Label(statusRect, itemRegStatus.Truncate(statusRect.width)); GUI.color = Color.white; Text.Font = GameFont.Small; Text.Anchor = TextAnchor.UpperLeft; }
             // While the queue runs the button is replaced by a yellow label so the queue cannot be
             // started twice.
@@ -1708,16 +1710,17 @@ namespace TradeNetwork
         /// Starts a sequential chain; itemRegProcessing stays set until ProcessNextItem passes the
         /// last index.
         /// </summary>
-        void TryRegisterItems(List<ItemEntry> queue) { if (queue.Count == 0) return; itemRegProcessing = true; ProcessNextItem(queue, 0); }
+        void TryRegisterItems(List<ItemEntry> queue) { if (queue.Count == 0) return; itemRegProcessing = true; itemRegStatus = ""; itemRegOk = true; ProcessNextItem(queue, 0); }
         /// <summary>
         /// Registers one entry per call and moves to the next only from the callback, so calls
         /// never overlap. The first stack is serialized with stackCount replaced by the queued
-        /// count. On success the count is taken from stacks from the last one back, e.g. stacks 75,
-        /// 75, 20 with count 100 take 20, 75, then 5, and each part is removed from the map. A
-        /// failure records its message and continues. At the end, itemRegOk is set and the done
-        /// message replaces any failure message.
+        /// count. Before the request the count is taken off the map from stacks from the last one
+        /// back, e.g. stacks 75, 75, 20 with count 100 take 20, 75, then 5, so nothing can change
+        /// them while it is pending. On success each part is removed; a failure sets each part back
+        /// where it lay, records its message and continues. At the end the done message is shown
+        /// only when no entry failed; otherwise the last failure message stays.
         /// </summary>
-        void ProcessNextItem(List<ItemEntry> queue, int idx) { if (idx >= queue.Count) { MainThreadDispatcher.Enqueue(() => { itemRegProcessing = false; itemRegStatus = (string)"TradeHub_Register_Done".Translate(queue.Count); itemRegOk = true; TradeManager.Instance.RefreshList(); needDataSync = true; RebuildItemList(); }); return; } var entry = queue[idx]; int count = entry.RegisterCount; int baseVal = Mathf.RoundToInt((entry.AnyThing?.MarketValue ?? 0f) * count); int finalPrice = Mathf.RoundToInt(baseVal * (entry.PricePct / 100f)); JObject data = ThingSerializer.Serialize(entry.AnyThing); data["stackCount"] = count; GasApiClient.Register(SteamId, entry.Def.defName, data, finalPrice, _ => MainThreadDispatcher.Enqueue(() => { for (int rem = count, i = entry.Things.Count - 1; i >= 0 && rem > 0; i--) { int take = Mathf.Min(rem, entry.Things[i].stackCount); Thing part = entry.Things[i].SplitOff(take); LaunchAsDropPod(part, Find.CurrentMap); rem -= take; } ProcessNextItem(queue, idx + 1); }), err => MainThreadDispatcher.Enqueue(() => { itemRegStatus = (string)"TradeHub_Register_Fail".Translate(err); itemRegOk = false; ProcessNextItem(queue, idx + 1); }), ""); }
+        void ProcessNextItem(List<ItemEntry> queue, int idx) { if (idx >= queue.Count) { MainThreadDispatcher.Enqueue(() => { itemRegProcessing = false; if (itemRegOk) itemRegStatus = (string)"TradeHub_Register_Done".Translate(queue.Count); TradeManager.Instance.RefreshList(); needDataSync = true; RebuildItemList(); }); return; } var entry = queue[idx]; int count = entry.RegisterCount; int baseVal = Mathf.RoundToInt((entry.AnyThing?.MarketValue ?? 0f) * count); int finalPrice = Mathf.RoundToInt(baseVal * (entry.PricePct / 100f)); JObject data = ThingSerializer.Serialize(entry.AnyThing); data["stackCount"] = count; var parts = new List<(Thing part, IntVec3 cell)>(); for (int rem = count, i = entry.Things.Count - 1; i >= 0 && rem > 0; i--) { int take = Mathf.Min(rem, entry.Things[i].stackCount); IntVec3 cell = entry.Things[i].PositionHeld; parts.Add((entry.Things[i].SplitOff(take), cell)); rem -= take; } GasApiClient.Register(SteamId, entry.Def.defName, data, finalPrice, _ => MainThreadDispatcher.Enqueue(() => { foreach (var piece in parts) LaunchAsDropPod(piece.part, Find.CurrentMap); ProcessNextItem(queue, idx + 1); }), err => MainThreadDispatcher.Enqueue(() => { foreach (var piece in parts) GenPlace.TryPlaceThing(piece.part, piece.cell, Find.CurrentMap, ThingPlaceMode.Near); itemRegStatus = (string)"TradeHub_Register_Fail".Translate(err); itemRegOk = false; ProcessNextItem(queue, idx + 1); }), ""); }
         /// <summary>
         /// Pawns that exactly match an existing pawn listing are reported in a caution message and
         /// left out; if none remain, a rejection message is shown and nothing starts.

@@ -4,7 +4,8 @@
  * pending purchases. Each refresh calls GasApiClient, then, back on the main thread through
  * MainThreadDispatcher, rebuilds its cache from the server's array. It drops ids the server no
  * longer returns and copies the values into the list the UI reads. RegisterItem serialises a
- * thing, sends it, and destroys it only once the server accepts it.
+ * thing, takes it out of the game while it sends it, and destroys it once the server accepts it or
+ * sets it back when the server refuses it.
  */
 using System;
 using System.Collections.Generic;
@@ -245,12 +246,16 @@ namespace TradeNetwork
                 portraitBase64 = ThingSerializer.GetPawnPortraitBase64(p);
             }
 
+            // Taken out of the game with its snapshot, so nothing can haul, merge, use or split it
+            // while the request is pending.
+            Map map = thing.MapHeld;
+            IntVec3 cell = thing.PositionHeld;
+            thing.SplitOff(thing.stackCount);
+
             GasApiClient.Register(sellerId, itemDef, data, price,
                 onSuccess: tradeId =>
                 {
-                    // The thing stays in the game until the server returns a trade id, so a failed
-                    // registration leaves it untouched. It is despawned first when it is on a map,
-                    // then destroyed.
+                    // The thing is destroyed once the server returns a trade id.
                     MainThreadDispatcher.Enqueue(() =>
                     {
                         // 판매가 기록된 시점에서 게임 내 아이템을 확실히 소각 처리하여 쌍둥이 복제 차단
@@ -264,8 +269,9 @@ namespace TradeNetwork
                 {
                     MainThreadDispatcher.Enqueue(() =>
                     {
-                        // On failure the thing is kept, and the raw server or network message goes
-                        // to the caller with false.
+                        // On failure the thing is set back where it was held, and the raw server or
+                        // network message goes to the caller with false.
+                        GenPlace.TryPlaceThing(thing, cell, map, ThingPlaceMode.Near);
                         callback(false, err);
                     });
                 },

@@ -83,6 +83,7 @@ namespace Verse
         public Map Map => map;
         public Map MapHeld => map ?? holdingOwner?.Owner?.MapHeld;
         public IntVec3 Position { get => position; set => position = value; }
+        public IntVec3 PositionHeld => Spawned || holdingOwner?.Owner == null ? position : holdingOwner.Owner.PositionHeld;
         public bool Spawned => map != null;
         public bool Destroyed => destroyed;
         public Faction Faction => faction;

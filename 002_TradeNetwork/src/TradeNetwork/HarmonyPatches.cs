@@ -1,9 +1,10 @@
 /*
  * Patches pod launching for the TradeNetworkPod def through Harmony. The gizmo patch swaps the
  * pod's launch buttons for one that launches toward the pod's own tile. The TryLaunch prefix
- * serializes the loaded pawns, drops duplicates of cached server listings, removes and destroys
- * the pawns and clears the arrival action; the postfix then registers the kept pawns with the
- * server and queues a list refresh. Prefix and postfix share the static _toRegister list, so they
+ * serializes the loaded pawns, sets duplicates of cached server listings back beside the pod,
+ * takes the kept pawns out and clears the arrival action; the postfix then registers the kept
+ * pawns with the server, destroying each one it lists and setting back each one it refuses, and
+ * queues a list refresh. Prefix and postfix share the static _toRegister list, so they
  * must run as one pair per launch.
  */
 using System.Collections.Generic;
@@ -84,7 +85,7 @@ namespace TradeNetwork
     public static class Patch_CompLaunchable_TryLaunch
     {
         // TradeNetworkPod에서 발사된 폰을 활성 거래로 등록하기 위한 임시 저장
-        private static List<(string defName, string name, JObject data, int marketValue, string portrait)> _toRegister;
+        private static List<(string defName, string name, JObject data, int marketValue, string portrait, Pawn pawn)> _toRegister;
 
         [HarmonyPrefix]
         public static void Prefix(CompLaunchable __instance, ref TransportersArrivalAction arrivalAction)
@@ -103,7 +104,7 @@ namespace TradeNetwork
             // 여기서 미리 체크한다. 중복이면 _toRegister에 추가하지 않아 Postfix에서도 실행되지 않는다.
             var cachedServerItems = TradeManager.Instance.ListedItems;
             // Only pawns that serialize and are not duplicates are added here.
-            _toRegister = new List<(string, string, JObject, int, string)>();
+            _toRegister = new List<(string, string, JObject, int, string, Pawn)>();
 
             foreach (Pawn pawn in pawns)
             {
@@ -121,17 +122,19 @@ namespace TradeNetwork
                         MainThreadDispatcher.Enqueue(() => Messages.Message($"[거래망] {dup}: 동일한 폰이 이미 등록되어 있습니다. 건너뜀.", MessageTypeDefOf.RejectInput, historical: true));
                     }
                     // skip: data == null은 직렬화 실패(비폰), 중복은 등록 불필요
+                    // A skipped pawn is taken out of the pod and set back beside it, so it is not lost.
+                    pawnContainer.Remove(pawn);
+                    GenPlace.TryPlaceThing(pawn, __instance.parent.Position, __instance.parent.Map, ThingPlaceMode.Near);
+                    continue;
                 }
                 else
                 {
-                    _toRegister.Add((pawn.def.defName, name, data, (int)pawn.MarketValue, ThingSerializer.GetPawnPortraitBase64(pawn)));
+                    _toRegister.Add((pawn.def.defName, name, data, (int)pawn.MarketValue, ThingSerializer.GetPawnPortraitBase64(pawn), pawn));
                 }
 
-                // Each pawn is taken out of the container and destroyed, whether or not it was
-                // kept for registration.
+                // Each pawn kept for registration is taken out of the container; the postfix
+                // destroys it once the server lists it.
                 pawnContainer.Remove(pawn);
-                if (!pawn.Destroyed)
-                    pawn.Destroy(DestroyMode.Vanish);
             }
 
             // With the arrival action set to null through the ref parameter, TryLaunch runs with
@@ -140,21 +143,23 @@ namespace TradeNetwork
         }
 
         [HarmonyPostfix]
-        public static void Postfix()
+        public static void Postfix(CompLaunchable __instance)
         {
             // Nothing happens when the prefix returned early or every pawn was skipped.
             if (_toRegister == null || _toRegister.Count == 0) return;
 
             string sellerSteamId = TradeWindow.SteamIdHelper.Get();
+            Map map = __instance.parent.MapHeld;
+            IntVec3 cell = __instance.parent.PositionHeld;
 
-            foreach (var (defName, name, data, marketValue, portrait) in _toRegister)
+            foreach (var (defName, name, data, marketValue, portrait, pawn) in _toRegister)
             {
                 // Callbacks go through the dispatcher so the messages are posted from Update
                 // rather than from the thread that invokes them.
                 GasApiClient.Register(
                     sellerSteamId, defName, data, marketValue,
-                    onSuccess: _       => MainThreadDispatcher.Enqueue(() => Messages.Message($"[거래망] {name} 서버 등록 완료.", MessageTypeDefOf.PositiveEvent, historical: true)),
-                    onError:   err      => MainThreadDispatcher.Enqueue(() => Messages.Message($"[거래망] {name} 등록 실패: {err}", MessageTypeDefOf.RejectInput, historical: true)),
+                    onSuccess: _       => MainThreadDispatcher.Enqueue(() => { if (!pawn.Destroyed) pawn.Destroy(DestroyMode.Vanish); Messages.Message($"[거래망] {name} 서버 등록 완료.", MessageTypeDefOf.PositiveEvent, historical: true); }),
+                    onError:   err      => MainThreadDispatcher.Enqueue(() => { GenPlace.TryPlaceThing(pawn, cell, map, ThingPlaceMode.Near); Messages.Message($"[거래망] {name} 등록 실패: {err}", MessageTypeDefOf.RejectInput, historical: true); }),
                     portraitBase64: portrait);
             }
 
