@@ -1276,8 +1276,7 @@ namespace TradeNetwork
             Rect statusRect = new Rect(footer.x + 4f, footer.y + 2f, footer.width - 8f, footer.height * 0.45f - 1f);
             Rect surfaceRect = new Rect(footer.x + 4f, footer.y + 2f, footer.width - 8f, footer.height - 4f);
             // A status line takes the top of the footer, so the button then keeps to the part below it.
-            if (!string.IsNullOrEmpty(itemRegStatus)) surfaceRect = new Rect(surfaceRect.x, statusRect.yMax + 1f, surfaceRect.width, surfaceRect.yMax - statusRect.yMax - 1f);
-            if (!string.IsNullOrEmpty(itemRegStatus)) { GUI.color = itemRegOk ? RWMarketColors.TraitGood : RWMarketColors.TraitBad; Text.Font = GameFont.Tiny; Text.Anchor = TextAnchor.MiddleLeft; Widgets.Label(statusRect, itemRegStatus.Truncate(statusRect.width)); GUI.color = Color.white; Text.Font = GameFont.Small; Text.Anchor = TextAnchor.UpperLeft; }
+            if (!string.IsNullOrEmpty(itemRegStatus)) { surfaceRect = new Rect(surfaceRect.x, statusRect.yMax + 1f, surfaceRect.width, surfaceRect.yMax - statusRect.yMax - 1f); GUI.color = itemRegOk ? RWMarketColors.TraitGood : RWMarketColors.TraitBad; Text.Font = GameFont.Tiny; Text.Anchor = TextAnchor.MiddleLeft; Widgets.Label(statusRect, itemRegStatus.Truncate(statusRect.width)); GUI.color = Color.white; Text.Font = GameFont.Small; Text.Anchor = TextAnchor.UpperLeft; }
             // While the queue runs the button is replaced by a yellow label so the queue cannot be
             // started twice.
             if (itemRegProcessing) { GUI.color = Color.yellow; Text.Anchor = TextAnchor.MiddleCenter; Widgets.Label(surfaceRect, "TradeHub_Register_Processing".Translate()); GUI.color = Color.white; Text.Anchor = TextAnchor.UpperLeft; }
