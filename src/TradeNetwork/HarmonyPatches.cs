@@ -118,8 +118,7 @@ namespace TradeNetwork
                 {
                     if (data != null)
                     {
-                        string dup = name;
-                        MainThreadDispatcher.Enqueue(() => Messages.Message($"[거래망] {dup}: 동일한 폰이 이미 등록되어 있습니다. 건너뜀.", MessageTypeDefOf.RejectInput, historical: true));
+                        MainThreadDispatcher.Enqueue(() => Messages.Message($"[거래망] {name}: 동일한 폰이 이미 등록되어 있습니다. 건너뜀.", MessageTypeDefOf.RejectInput, historical: true));
                     }
                     // skip: data == null은 직렬화 실패(비폰), 중복은 등록 불필요
                     // A skipped pawn is taken out of the pod and set back beside it, so it is not lost.

@@ -300,14 +300,14 @@ namespace TradeNetwork
                 // divider lines drawn at x - 4.
                 case MarketTab.Gear:
                     float third = r.width / 3f;
-                    Rect L = new Rect(r.x, r.y, third - 8f, r.height);
-                    Rect M = new Rect(r.x + third, r.y, third - 8f, r.height);
-                    Rect Rr = new Rect(r.x + third * 2f, r.y, third, r.height);
-                    Widgets.DrawLineVertical(M.x - 4f, r.y, r.height);
-                    Widgets.DrawLineVertical(Rr.x - 4f, r.y, r.height);
-                    DrawMarketItemsFilter(Rr);
-                    DrawMarketItems(L);
-                    DrawSidebarCart(M);
+                    Rect itemsRect = new Rect(r.x, r.y, third - 8f, r.height);
+                    Rect cartRect = new Rect(r.x + third, r.y, third - 8f, r.height);
+                    Rect filterRect = new Rect(r.x + third * 2f, r.y, third, r.height);
+                    Widgets.DrawLineVertical(cartRect.x - 4f, r.y, r.height);
+                    Widgets.DrawLineVertical(filterRect.x - 4f, r.y, r.height);
+                    DrawMarketItemsFilter(filterRect);
+                    DrawMarketItems(itemsRect);
+                    DrawSidebarCart(cartRect);
                     break;
                 case MarketTab.Inbox:
                     DrawInboxList(r);
@@ -374,8 +374,8 @@ namespace TradeNetwork
             bool isBundle = item.ItemData?["type"]?.ToString() == "Bundle";
             // Missing stackCount yields "-" because the null-conditional chain produces null
             // before the format call.
-            string qtyVal2 = item.ItemData?["stackCount"]?.ToObject<int>().ToString("N0") ?? "-";
-            var qtyInfo = isPawn ? "TradeHub_Item_PawnType".Translate().ToString() : isBundle ? "TradeHub_Item_Bundle".Translate().ToString() : $"{"TradeHub_Item_Qty".Translate()}: {qtyVal2}";
+            string qtyVal = item.ItemData?["stackCount"]?.ToObject<int>().ToString("N0") ?? "-";
+            var qtyInfo = isPawn ? "TradeHub_Item_PawnType".Translate().ToString() : isBundle ? "TradeHub_Item_Bundle".Translate().ToString() : $"{"TradeHub_Item_Qty".Translate()}: {qtyVal}";
             Widgets.Label(botRect, qtyInfo);
             GUI.color = Color.white; Text.Anchor = TextAnchor.UpperLeft;
             Text.Font = GameFont.Small;
@@ -713,8 +713,8 @@ namespace TradeNetwork
                 Text.Anchor = TextAnchor.MiddleLeft;
                 Widgets.Label(divider.NewCol(nw), src[i].Label.Truncate(nw - 4f));
 
-                string qtyVal3 = src[i].ItemData?["stackCount"]?.ToObject<int>().ToString("N0") ?? "-";
-                Widgets.Label(divider.NewCol(50f), qtyVal3);
+                string qtyVal = src[i].ItemData?["stackCount"]?.ToObject<int>().ToString("N0") ?? "-";
+                Widgets.Label(divider.NewCol(50f), qtyVal);
 
                 // The seller id "SYSTEM" is shown with a translated label; a null seller shows
                 // "-".
@@ -834,8 +834,8 @@ namespace TradeNetwork
                 if (!string.IsNullOrEmpty(libraryLabel))
                     label = $"[{libraryLabel}] {items[i].ItemData?["stackCount"]?.ToObject<int>():N0} ☿";
                 Widgets.Label(divider.NewCol(nw), label.Truncate(nw - 4f));
-                string qtyVal4 = items[i].ItemData?["stackCount"]?.ToObject<int>().ToString("N0") ?? "-";
-                Widgets.Label(divider, qtyVal4);
+                string qtyVal = items[i].ItemData?["stackCount"]?.ToObject<int>().ToString("N0") ?? "-";
+                Widgets.Label(divider, qtyVal);
                 Text.Anchor = TextAnchor.UpperLeft;
             }
             Widgets.EndScrollView();
@@ -871,10 +871,10 @@ namespace TradeNetwork
                 var divider = new RectDivider(row.ContractedBy(2f, 0f), i + 400, new Vector2(2f, 0f));
                 
                 var chkRect = divider.NewCol(28f);
-                var cur2 = CartManager.IsInReceiveCart(r.TradeId);
-                var chk = cur2;
+                var cur = CartManager.IsInReceiveCart(r.TradeId);
+                var chk = cur;
                 Widgets.Checkbox(new Vector2(chkRect.x + 2f, chkRect.y + (chkRect.height - MiniRowH) / 2f), ref chk, MiniRowH);
-                if (chk != cur2) { if (chk) CartManager.AddToReceiveCart(r); else CartManager.RemoveFromReceiveCart(r.TradeId); }
+                if (chk != cur) { if (chk) CartManager.AddToReceiveCart(r); else CartManager.RemoveFromReceiveCart(r.TradeId); }
 
                 var iconRect = divider.NewCol(34f);
                 // The icon is the first inner item's def for a Bundle and falls back to silver
@@ -1123,10 +1123,10 @@ namespace TradeNetwork
 
                 // The tick state mirrors cancel-cart membership each frame, so a change here adds
                 // or removes the listing from the cart at once.
-                var cur2 = CartManager.IsInCancelCart(items[i].TradeId);
-                var chk = cur2;
+                var cur = CartManager.IsInCancelCart(items[i].TradeId);
+                var chk = cur;
                 Widgets.Checkbox(new Vector2(chkRect.x + 2f, chkRect.y + (chkRect.height - MiniRowH) / 2f), ref chk, MiniRowH);
-                if (chk != cur2) { if (chk) CartManager.AddToCancelCart(items[i]); else CartManager.RemoveFromCancelCart(items[i].TradeId); }
+                if (chk != cur) { if (chk) CartManager.AddToCancelCart(items[i]); else CartManager.RemoveFromCancelCart(items[i].TradeId); }
 
                 var iconRect = divider.NewCol(34f); 
                 ThingDef def = DefDatabase<ThingDef>.GetNamedSilentFail(items[i].ItemDef);
@@ -1773,9 +1773,9 @@ namespace TradeNetwork
             // Male uses the Female suffix, and when no def exists the result is null.
             PawnRelationDef relation = observer.GetMostImportantRelation(soldPawn);
             string gSuffix = soldPawn.gender == Gender.Male ? "Male" : "Female";
-            if (relation != null && DefDatabase<ThoughtDef>.GetNamedSilentFail("TN_Sold_" + relation.defName + "_" + gSuffix) is ThoughtDef sT1) return sT1;
-            if (relation != null && DefDatabase<ThoughtDef>.GetNamedSilentFail("TN_Sold_" + relation.defName) is ThoughtDef sT2) return sT2;
-            if (relation != null && DefDatabase<ThoughtDef>.GetNamedSilentFail("TN_Sold_Kin") is ThoughtDef sT3) return sT3;
+            if (relation != null && DefDatabase<ThoughtDef>.GetNamedSilentFail("TN_Sold_" + relation.defName + "_" + gSuffix) is ThoughtDef genderedThought) return genderedThought;
+            if (relation != null && DefDatabase<ThoughtDef>.GetNamedSilentFail("TN_Sold_" + relation.defName) is ThoughtDef relationThought) return relationThought;
+            if (relation != null && DefDatabase<ThoughtDef>.GetNamedSilentFail("TN_Sold_Kin") is ThoughtDef kinThought) return kinThought;
             if (observer.relations.OpinionOf(soldPawn) >= 20) return DefDatabase<ThoughtDef>.GetNamedSilentFail("TN_Sold_Friend");
             return null;
         }

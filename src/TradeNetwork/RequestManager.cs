@@ -49,7 +49,7 @@ namespace TradeNetwork
 
             // This first pass only validates, so nothing is removed unless every entry has a name,
             // a positive count, a known def and enough stock. Stock sums stack counts among the
-            // things AllLaunchableThingsForTrade offers: stacks of 30 and 45 steel give count_map
+            // things AllLaunchableThingsForTrade offers: stacks of 30 and 45 steel give countOnMap
             // 75.
             foreach (JObject item in reqItems)
             {
@@ -70,13 +70,13 @@ namespace TradeNetwork
                     return;
                 }
 
-                int count_map = TradeUtility.AllLaunchableThingsForTrade(map, null)
+                int countOnMap = TradeUtility.AllLaunchableThingsForTrade(map, null)
                     .Where(t => t.def == def)
                     .Sum(t => t.stackCount);
 
-                if (count_map < count)
+                if (countOnMap < count)
                 {
-                    Messages.Message("TN_InsufficientItemsToFulfill".Translate(def.label, count, count_map), MessageTypeDefOf.RejectInput, true);
+                    Messages.Message("TN_InsufficientItemsToFulfill".Translate(def.label, count, countOnMap), MessageTypeDefOf.RejectInput, true);
                     TradeManager.Instance.ProcessingItemIds.Remove(req.TradeId); // 중단 전 잠금 해제
                     return;
                 }

@@ -876,18 +876,18 @@ namespace TradeNetwork
                 return;
             }
 
-            var pawnLeavingDef = DefDatabase<ThingDef>.GetNamedSilentFail("TradeNetworkPod");
-            if (pawnLeavingDef == null) return;
+            var podDef = DefDatabase<ThingDef>.GetNamedSilentFail("TradeNetworkPod");
+            if (podDef == null) return;
 
             // Spawns at the launcher's fueling port cell, wrapping the new pod thing in a
             // skyfaller so it arrives from above. The TradePodIncoming def is used when it exists,
             // otherwise the standard drop pod skyfaller.
             IntVec3 cell      = launcher.GetFuelingPortCell();
-            var pawnLeaving   = ThingMaker.MakeThing(pawnLeavingDef);
+            var pod           = ThingMaker.MakeThing(podDef);
             // 전용 Skyfaller defName이 있으면 사용, 없으면 기본값 폴백
             var skyfallerDef  = DefDatabase<ThingDef>.GetNamedSilentFail("TradePodIncoming")
                                 ?? ThingDefOf.DropPodIncoming;
-            var skyfaller     = SkyfallerMaker.MakeSkyfaller(skyfallerDef, pawnLeaving);
+            var skyfaller     = SkyfallerMaker.MakeSkyfaller(skyfallerDef, pod);
             GenSpawn.Spawn(skyfaller, cell, map);
 
             Messages.Message("Trade Pod 착륙 중. 착륙 후 폰을 적재하고 발사하세요.",
