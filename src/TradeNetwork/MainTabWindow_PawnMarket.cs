@@ -266,12 +266,12 @@ namespace TradeNetwork
             // Choosing Profile rebuilds the local pawn and item lists, which also clears the pawn
             // selection, and choosing My Listings empties the cancel cart.
             tabs.Clear();
-            tabs.Add(new TabRecord((string)"TradeHub_Tab_Recruits".Translate(), () => currentTab = MarketTab.Recruits, currentTab == MarketTab.Recruits));
-            tabs.Add(new TabRecord((string)"TradeHub_Tab_Gear".Translate(), () => currentTab = MarketTab.Gear, currentTab == MarketTab.Gear));
-            tabs.Add(new TabRecord((string)"TradeHub_Tab_Profile".Translate(), () => { currentTab = MarketTab.Profile; RebuildPawnList(); RebuildItemList(); }, currentTab == MarketTab.Profile));
-            tabs.Add(new TabRecord((string)"TradeHub_Tab_MyListings".Translate(), () => { currentTab = MarketTab.MyListings; CartManager.ClearCancelCart(); }, currentTab == MarketTab.MyListings));
-            tabs.Add(new TabRecord((string)"TradeHub_Tab_Requests".Translate(), () => currentTab = MarketTab.Requests, currentTab == MarketTab.Requests)); // ▼ 의뢰 탭
-            tabs.Add(new TabRecord((string)"TradeHub_Tab_Inbox".Translate(), () => currentTab = MarketTab.Inbox, currentTab == MarketTab.Inbox));
+            tabs.Add(new TabRecord("TradeHub_Tab_Recruits".Translate(), () => currentTab = MarketTab.Recruits, currentTab == MarketTab.Recruits));
+            tabs.Add(new TabRecord("TradeHub_Tab_Gear".Translate(), () => currentTab = MarketTab.Gear, currentTab == MarketTab.Gear));
+            tabs.Add(new TabRecord("TradeHub_Tab_Profile".Translate(), () => { currentTab = MarketTab.Profile; RebuildPawnList(); RebuildItemList(); }, currentTab == MarketTab.Profile));
+            tabs.Add(new TabRecord("TradeHub_Tab_MyListings".Translate(), () => { currentTab = MarketTab.MyListings; CartManager.ClearCancelCart(); }, currentTab == MarketTab.MyListings));
+            tabs.Add(new TabRecord("TradeHub_Tab_Requests".Translate(), () => currentTab = MarketTab.Requests, currentTab == MarketTab.Requests)); // ▼ 의뢰 탭
+            tabs.Add(new TabRecord("TradeHub_Tab_Inbox".Translate(), () => currentTab = MarketTab.Inbox, currentTab == MarketTab.Inbox));
             TabDrawer.DrawTabs(inner, tabs, 200f); Widgets.DrawMenuSection(inner);
             // Sync happens here, before the tab body is drawn, so the Recruits grid built in this
             // frame already reflects finished refreshes.
@@ -459,7 +459,7 @@ namespace TradeNetwork
                         onProgress: (item, ok, msg) => log.Add((msg, ok)),
                         onAllDone: (s, f) =>
                         {
-                            Messages.Message($"TradeHub_Cart_BuyDone".Translate(s, f),
+                            Messages.Message("TradeHub_Cart_BuyDone".Translate(s, f),
                                 s > 0 ? MessageTypeDefOf.PositiveEvent : MessageTypeDefOf.RejectInput, true);
                             TradeManager.Instance.RefreshList();
                             TradeManager.Instance.RefreshInbox(SteamId); needDataSync = true;
@@ -498,7 +498,7 @@ namespace TradeNetwork
                         onProgress: (item, ok, msg) => log.Add((msg, ok)),
                         onAllDone: (s, f) =>
                         {
-                            Messages.Message($"TradeHub_Receive_Done".Translate(s, f),
+                            Messages.Message("TradeHub_Receive_Done".Translate(s, f),
                                 s > 0 ? MessageTypeDefOf.PositiveEvent : MessageTypeDefOf.RejectInput, true);
                             TradeManager.Instance.RefreshInbox(SteamId);
                             needDataSync = true;
@@ -531,7 +531,7 @@ namespace TradeNetwork
                             // The cancel cart is emptied only on completion, after every per-item
                             // report.
                             CartManager.ClearCancelCart();
-                            Messages.Message($"TradeHub_Cancel_Done".Translate(s, f),
+                            Messages.Message("TradeHub_Cancel_Done".Translate(s, f),
                                 s > 0 ? MessageTypeDefOf.PositiveEvent : MessageTypeDefOf.RejectInput, true);
                             TradeManager.Instance.RefreshList();
                             TradeManager.Instance.RefreshInbox(SteamId);
@@ -598,11 +598,11 @@ namespace TradeNetwork
             // Prisoners are tinted red, slaves amber and other statuses grey.
             Color statusColor = p.status == "Prisoner" ? new Color(1f, 0.5f, 0.5f) : p.status == "Slave" ? new Color(0.9f, 0.7f, 0.4f) : Color.gray;
             Widgets.Label(topRight, $"{p.name}\n<size=11>{p.role.Colorize(RWMarketColors.TraitGood)}</size>\n<size=10>({p.status.Colorize(statusColor)})</size>");
-            DrawMiniSection(botLeft, (string)"TradeHub_Card_Traits".Translate(), p.traits.Take(2).ToList());
+            DrawMiniSection(botLeft, "TradeHub_Card_Traits".Translate(), p.traits.Take(2).ToList());
             // The three highest skills are shown, with levels of 12 and above in white and lower
             // ones in grey.
             var cols = p.skills.Where(kv => kv.Value > 0).OrderByDescending(kv => kv.Value).Take(3).Select(kv => $"{kv.Key.Colorize(RWMarketColors.SubText)}  <color={(kv.Value >= 12 ? "white" : "gray")}>{kv.Value}</color>").ToList();
-            DrawMiniSection(botRight, (string)"TradeHub_Card_Skills".Translate(), cols); Text.Anchor = TextAnchor.UpperLeft; GUI.color = Color.white;
+            DrawMiniSection(botRight, "TradeHub_Card_Skills".Translate(), cols); Text.Anchor = TextAnchor.UpperLeft; GUI.color = Color.white;
             // When p.IsInstallable is false the footer lists the required mod ids that match no
             // running mod's lower-cased PackageId, and no buy button is drawn.
             if (!p.IsInstallable)
@@ -885,7 +885,7 @@ namespace TradeNetwork
                     string innerDef = r.ItemData?["items"]?.FirstOrDefault()?["defName"]?.ToString();
                     if (!string.IsNullOrEmpty(innerDef)) previewDef = DefDatabase<ThingDef>.GetNamedSilentFail(innerDef);
                 }
-                if (previewDef == null) previewDef = RimWorld.ThingDefOf.Silver;
+                if (previewDef == null) previewDef = ThingDefOf.Silver;
                 Widgets.ThingIcon(new Rect(iconRect.x + 2f, iconRect.y + 2f, 30f, 30f), previewDef);
 
                 Text.Anchor = TextAnchor.MiddleLeft;
@@ -1022,9 +1022,9 @@ namespace TradeNetwork
             Color statusColor = p.status == "Prisoner" ? new Color(1f, 0.5f, 0.5f) : p.status == "Slave" ? new Color(0.9f, 0.7f, 0.4f) : Color.gray;
             Widgets.Label(topRight, $"{p.name}\n<size=11>{p.role.Colorize(RWMarketColors.TraitGood)}</size>\n<size=10>({p.status.Colorize(statusColor)})</size>");
             
-            DrawMiniSection(botLeft, (string)"TradeHub_Card_Traits".Translate(), p.traits.Take(2).ToList());
+            DrawMiniSection(botLeft, "TradeHub_Card_Traits".Translate(), p.traits.Take(2).ToList());
             var cols = p.skills.Where(kv => kv.Value > 0).OrderByDescending(kv => kv.Value).Take(3).Select(kv => $"{kv.Key.Colorize(RWMarketColors.SubText)}  <color={(kv.Value >= 12 ? "white" : "gray")}>{kv.Value}</color>").ToList();
-            DrawMiniSection(botRight, (string)"TradeHub_Card_Skills".Translate(), cols);
+            DrawMiniSection(botRight, "TradeHub_Card_Skills".Translate(), cols);
             Text.Anchor = TextAnchor.UpperLeft; GUI.color = Color.white;
         }
 
@@ -1170,7 +1170,7 @@ namespace TradeNetwork
         /// Order of checks sets the category: colony mechs first, then animals, prisoners and
         /// slaves, and everyone else is a colonist.
         /// </summary>
-        static string GetPawnCategory(Pawn p) { if (p.IsColonyMech) return (string)"TradeHub_PawnCat_Mech".Translate(); if (p.RaceProps.Animal) return (string)"TradeHub_PawnCat_Animal".Translate(); if (p.IsPrisoner) return (string)"TradeHub_PawnCat_Prisoner".Translate(); if (p.IsSlave) return (string)"TradeHub_PawnCat_Slave".Translate(); return (string)"TradeHub_PawnCat_Colonist".Translate(); }
+        static string GetPawnCategory(Pawn p) { if (p.IsColonyMech) return "TradeHub_PawnCat_Mech".Translate(); if (p.RaceProps.Animal) return "TradeHub_PawnCat_Animal".Translate(); if (p.IsPrisoner) return "TradeHub_PawnCat_Prisoner".Translate(); if (p.IsSlave) return "TradeHub_PawnCat_Slave".Translate(); return "TradeHub_PawnCat_Colonist".Translate(); }
         /// <summary>
         /// Ordering compares against the same translated labels GetPawnCategory returns, since
         /// groups are keyed by those labels; an unmatched label sorts last with 5.
@@ -1574,7 +1574,7 @@ namespace TradeNetwork
             // Silver rewards show the amount; Item rewards list every entry as "name xN", e.g. a
             // first entry with label Steel and stackCount 50 plus a second entry with only defName
             // Gold give "Steel x50, Gold x1"; a single reward object shows the same form.
-            if (rewardType == "Silver") rewardInfo = (string)"TradeHub_Requests_Reward".Translate(rewardAmt.ToString("N0"));
+            if (rewardType == "Silver") rewardInfo = "TradeHub_Requests_Reward".Translate(rewardAmt.ToString("N0"));
             else if (rewardType == "Item")
             {
                 var rewardDataObj = data["rewardData"];
@@ -1594,7 +1594,7 @@ namespace TradeNetwork
                     int cnt = rewardObj["stackCount"]?.ToObject<int>() ?? 1;
                     rewardInfo = $"{name} x{cnt}";
                 }
-                else rewardInfo = (string)"TradeHub_Requests_RewardItemGeneric".Translate();
+                else rewardInfo = "TradeHub_Requests_RewardItemGeneric".Translate();
             }
             else rewardInfo = "없음";
             
@@ -1668,7 +1668,7 @@ namespace TradeNetwork
             GUI.color = RWMarketColors.SubText;
             // Same array-or-object rule as DrawRequestRow: the first array entry's defName, the
             // object's defName, or "?".
-            string reqDef = ((data?["reqData"] as JArray) is JArray reqList && reqList.Count > 0 ? reqList[0]?["defName"]?.ToString() : data?["reqData"]?["defName"]?.ToString()) ?? "?";
+            string reqDef = (data?["reqData"] is JArray reqList && reqList.Count > 0 ? reqList[0]?["defName"]?.ToString() : data?["reqData"]?["defName"]?.ToString()) ?? "?";
             Widgets.Label(new Rect(content.x, content.y + 18f, content.width, 15f), "TradeHub_Requests_ReqLabel".Translate(reqDef));
             // 보상 정보
             GUI.color = RWMarketColors.GoldText;
@@ -1719,12 +1719,12 @@ namespace TradeNetwork
         /// where it lay, records its message and continues. At the end the done message is shown
         /// only when no entry failed; otherwise the last failure message stays.
         /// </summary>
-        void ProcessNextItem(List<ItemEntry> queue, int idx) { if (idx >= queue.Count) { MainThreadDispatcher.Enqueue(() => { itemRegProcessing = false; if (itemRegOk) itemRegStatus = (string)"TradeHub_Register_Done".Translate(queue.Count); TradeManager.Instance.RefreshList(); needDataSync = true; RebuildItemList(); }); return; } var entry = queue[idx]; int count = entry.RegisterCount; int baseVal = Mathf.RoundToInt((entry.AnyThing?.MarketValue ?? 0f) * count); int finalPrice = Mathf.RoundToInt(baseVal * (entry.PricePct / 100f)); JObject data = ThingSerializer.Serialize(entry.AnyThing); data["stackCount"] = count; var parts = new List<(Thing part, IntVec3 cell)>(); for (int rem = count, i = entry.Things.Count - 1; i >= 0 && rem > 0; i--) { int take = Mathf.Min(rem, entry.Things[i].stackCount); IntVec3 cell = entry.Things[i].PositionHeld; parts.Add((entry.Things[i].SplitOff(take), cell)); rem -= take; } GasApiClient.Register(SteamId, entry.Def.defName, data, finalPrice, _ => MainThreadDispatcher.Enqueue(() => { foreach (var piece in parts) LaunchAsDropPod(piece.part, Find.CurrentMap); ProcessNextItem(queue, idx + 1); }), err => MainThreadDispatcher.Enqueue(() => { foreach (var piece in parts) GenPlace.TryPlaceThing(piece.part, piece.cell, Find.CurrentMap, ThingPlaceMode.Near); itemRegStatus = (string)"TradeHub_Register_Fail".Translate(err); itemRegOk = false; ProcessNextItem(queue, idx + 1); }), ""); }
+        void ProcessNextItem(List<ItemEntry> queue, int idx) { if (idx >= queue.Count) { MainThreadDispatcher.Enqueue(() => { itemRegProcessing = false; if (itemRegOk) itemRegStatus = "TradeHub_Register_Done".Translate(queue.Count); TradeManager.Instance.RefreshList(); needDataSync = true; RebuildItemList(); }); return; } var entry = queue[idx]; int count = entry.RegisterCount; int baseVal = Mathf.RoundToInt((entry.AnyThing?.MarketValue ?? 0f) * count); int finalPrice = Mathf.RoundToInt(baseVal * (entry.PricePct / 100f)); JObject data = ThingSerializer.Serialize(entry.AnyThing); data["stackCount"] = count; var parts = new List<(Thing part, IntVec3 cell)>(); for (int rem = count, i = entry.Things.Count - 1; i >= 0 && rem > 0; i--) { int take = Mathf.Min(rem, entry.Things[i].stackCount); IntVec3 cell = entry.Things[i].PositionHeld; parts.Add((entry.Things[i].SplitOff(take), cell)); rem -= take; } GasApiClient.Register(SteamId, entry.Def.defName, data, finalPrice, _ => MainThreadDispatcher.Enqueue(() => { foreach (var piece in parts) LaunchAsDropPod(piece.part, Find.CurrentMap); ProcessNextItem(queue, idx + 1); }), err => MainThreadDispatcher.Enqueue(() => { foreach (var piece in parts) GenPlace.TryPlaceThing(piece.part, piece.cell, Find.CurrentMap, ThingPlaceMode.Near); itemRegStatus = "TradeHub_Register_Fail".Translate(err); itemRegOk = false; ProcessNextItem(queue, idx + 1); }), ""); }
         /// <summary>
         /// Pawns that exactly match an existing pawn listing are reported in a caution message and
         /// left out; if none remain, a rejection message is shown and nothing starts.
         /// </summary>
-        void TryRegisterPawns(List<Pawn> queue) { if (queue.Count == 0) return; var dup = queue.Where(IsPawnAlreadyListed).ToList(); if (dup.Count > 0) Messages.Message((string)"TradeHub_DupWarning".Translate(string.Join(", ", dup.Select(p => p.Name?.ToStringShort ?? p.def.label))), MessageTypeDefOf.CautionInput, true); var toReg = queue.Where(p => !IsPawnAlreadyListed(p)).ToList(); if (toReg.Count == 0) { Messages.Message((string)"TradeHub_NothingToRegister".Translate(), MessageTypeDefOf.RejectInput, true); return; } pawnRegProcessing = true; ProcessNextPawn(toReg, 0); }
+        void TryRegisterPawns(List<Pawn> queue) { if (queue.Count == 0) return; var dup = queue.Where(IsPawnAlreadyListed).ToList(); if (dup.Count > 0) Messages.Message("TradeHub_DupWarning".Translate(string.Join(", ", dup.Select(p => p.Name?.ToStringShort ?? p.def.label))), MessageTypeDefOf.CautionInput, true); var toReg = queue.Where(p => !IsPawnAlreadyListed(p)).ToList(); if (toReg.Count == 0) { Messages.Message("TradeHub_NothingToRegister".Translate(), MessageTypeDefOf.RejectInput, true); return; } pawnRegProcessing = true; ProcessNextPawn(toReg, 0); }
         /// <summary>
         /// Sequential like ProcessNextItem: each pawn is serialized with stackCount 1 and priced at
         /// round(market value × percent / 100), e.g. 1234.5 at 110% gives 1358, and its portrait is

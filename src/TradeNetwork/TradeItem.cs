@@ -78,13 +78,13 @@ namespace TradeNetwork
             {
                 if (ItemDef == "TradeRequest")
                 {
-                    string title = ItemData?["title"]?.ToString() ?? (string)Translator.Translate("TN_NoTitle");
+                    string title = ItemData?["title"]?.ToString() ?? Translator.Translate("TN_NoTitle");
                     return "TN_PrefixRequest".Translate(title);
                 }
 
                 if (ItemDef == "FulfilledItems" || ItemDef == "ItemReward")
                 {
-                    string prefix = (string)(ItemDef == "FulfilledItems" ? Translator.Translate("TN_PrefixFulfill") : Translator.Translate("TN_PrefixReward"));
+                    string prefix = ItemDef == "FulfilledItems" ? Translator.Translate("TN_PrefixFulfill") : Translator.Translate("TN_PrefixReward");
                     string summary = ContentSummary;
                     // Cuts to 20 characters plus an ellipsis: "steel x75, wood x1000" (21
                     // characters) becomes "steel x75, wood x100...".
@@ -97,14 +97,14 @@ namespace TradeNetwork
                     // A missing pawnStatus counts as Colonist, and any value other than Slave or
                     // Prisoner also gets the colonist prefix.
                     string status = ItemData["pawnStatus"]?.ToString() ?? "Colonist";
-                    string prefix = (string)(status == "Slave"
+                    string prefix = status == "Slave"
                         ? Translator.Translate("TN_PrefixSlave")
                         : (status == "Prisoner"
                             ? Translator.Translate("TN_PrefixPrisoner")
-                            : Translator.Translate("TN_PrefixColonist")));
+                            : Translator.Translate("TN_PrefixColonist"));
 
                     var nameToken = ItemData["name"];
-                    string nickname = (string)Translator.Translate("TN_NoName");
+                    string nickname = Translator.Translate("TN_NoName");
                     if (nameToken != null)
                     {
                         // Triple names show their nick and other names their name field; if the

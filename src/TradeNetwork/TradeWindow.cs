@@ -287,7 +287,7 @@ namespace TradeNetwork
 
             if (cart.Count == 0)
             {
-                DrawCentered(listRect, $"비어있습니다.");
+                DrawCentered(listRect, "비어있습니다.");
             }
             else
             {
@@ -473,7 +473,7 @@ namespace TradeNetwork
             }
             else if (totalInQueue == 0)
             {
-                DrawCentered(listRect, $"비어있습니다.");
+                DrawCentered(listRect, "비어있습니다.");
             }
             else
             {
@@ -803,7 +803,7 @@ namespace TradeNetwork
         /// </summary>
         private static string BuildPawnTooltip(TradeItem item)
         {
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             sb.AppendLine(item.Label);
             sb.AppendLine($"가격: {item.Price:N0} ☿");
             sb.AppendLine($"판매자: {item.SellerId}");
