@@ -11,7 +11,7 @@ public static class SteamIdHelper {
         try {
             // A missing assembly yields null rather than an exception, which leads to the
             // fallback.
-            System.Type steamUserType = System.Type.GetType("Steamworks.SteamUser, com.rlabrecque.steamworks.net");
+            Type steamUserType = Type.GetType("Steamworks.SteamUser, com.rlabrecque.steamworks.net");
             if (steamUserType != null) {
                 System.Reflection.MethodInfo getSteamIDMethod = steamUserType.GetMethod("GetSteamID");
                 object result = getSteamIDMethod?.Invoke(null, null);
@@ -23,7 +23,7 @@ public static class SteamIdHelper {
     }
 
     private static string Fallback() {
-        string fallbackKey = System.Environment.MachineName + System.Environment.UserName;
+        string fallbackKey = Environment.MachineName + Environment.UserName;
         return "LOCAL_" + Mathf.Abs(fallbackKey.GetHashCode()).ToString();
     }
 }

@@ -328,7 +328,7 @@ namespace TradeNetwork
         }
 
         // ▼ 공통 카트 행 렌더러
-        static void DrawCartRow(Rect rowRect, TradeItem item, System.Action onRemove, bool processing)
+        static void DrawCartRow(Rect rowRect, TradeItem item, Action onRemove, bool processing)
         {
             // Icon lookup tries ItemDef first and, for a Bundle, the defName of its first inner
             // item; only Item-category defs get a real icon, while pawns and unresolved defs get a
