@@ -61,8 +61,8 @@ namespace TradeNetwork
                     {
                         string labelDef = ItemData["defName"]?.ToString();
                         int labelCount = ItemData["stackCount"]?.ToObject<int>() ?? 1;
-                        var dObj = DefDatabase<ThingDef>.GetNamedSilentFail(labelDef);
-                        string computedLabel = dObj != null ? dObj.label : labelDef;
+                        var defObj = DefDatabase<ThingDef>.GetNamedSilentFail(labelDef);
+                        string computedLabel = defObj != null ? defObj.label : labelDef;
                         parts.Add($"{computedLabel} x{labelCount}");
                     }
                 }
